@@ -96,8 +96,17 @@ namespace ConfigRemoteMgmt
         {
             var success = true;
 
-            // A policy failure marks the result failed but the firewall steps still run.
-            if (!SetRAPolicies()) success = false;
+            // A policy failure, such as a policy key that cannot be opened without administrative
+            // rights, marks the result failed but the firewall steps still run.
+            try
+            {
+                if (!SetRAPolicies()) success = false;
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine(e.Message);
+                success = false;
+            }
 
             var firewall = new Firewall();
 

@@ -94,9 +94,10 @@ namespace ConfigRemoteMgmt
         public static void SetDComPermissions(string appGuid, string permissionName, AceFlags aceFlags, AceQualifier aceQualifier, int maskValue, SecurityIdentifier sid)
         {
             Object security_descriptor;
-            // Reads the binary descriptor stored under the AppID. A missing value gives null,
-            // which makes the descriptor constructor fail.
-            security_descriptor = Registry.GetValue(@"HKEY_CLASSES_ROOT\AppID\{" + appGuid + "}", permissionName, null);
+            // Reads the binary descriptor stored under the AppID. When it holds none, COM applies
+            // the machine-wide default, so that is the starting point.
+            security_descriptor = Registry.GetValue(@"HKEY_CLASSES_ROOT\AppID\{" + appGuid + "}", permissionName, null) ??
+                Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Ole", "Default" + permissionName, null);
 
             var newPermissionAce = new CommonAce(aceFlags, aceQualifier, maskValue, sid, false, null);
             RawSecurityDescriptor raw_security_descriptor = new RawSecurityDescriptor((byte[])security_descriptor, 0);
@@ -345,18 +346,22 @@ namespace ConfigRemoteMgmt
 
         try
             {
-                var proc = Process.Start(startProcess);
-                if(proc != null)
-                { 
-                    // Output is read only after exit, so a large redirected output could block the
-                    // child before it exits.
-                    proc.WaitForExit();
-                    if (proc.ExitCode == 0)
-                    {
-                        return true;
+                using (var proc = Process.Start(startProcess))
+                {
+                    if(proc != null)
+                    { 
+                        // Both pipes are read while winrm runs, so a large output cannot fill a
+                        // pipe and block it before it exits.
+                        proc.BeginOutputReadLine();
+                        var error = proc.StandardError.ReadToEndAsync();
+                        proc.WaitForExit();
+                        if (proc.ExitCode == 0)
+                        {
+                            return true;
+                        }
+                        Console.WriteLine(error.Result);
                     }
                 }
-                Console.WriteLine(proc.StandardError.ReadToEnd());
             }
             catch (Exception Ex)
             {
@@ -374,15 +379,18 @@ namespace ConfigRemoteMgmt
             try
             {
                 // The new group is also added to Performance Monitor Users when that group exists.
-                DirectoryEntry newGroup = localMachine.Children.Add(groupName, "group");
-                newGroup.Properties["description"].Add(groupDescription);
-                newGroup.CommitChanges();
-                DirectoryEntry  localMonGroup= localMachine.Children.Find("Performance Monitor Users", "group");
-
-                if (localMonGroup != null)
+                using (DirectoryEntry newGroup = localMachine.Children.Add(groupName, "group"))
                 {
-                    localMonGroup.Invoke("Add", new object[] { newGroup.Path.ToString() });
-                    localMonGroup.CommitChanges();
+                    newGroup.Properties["description"].Add(groupDescription);
+                    newGroup.CommitChanges();
+                    using (DirectoryEntry  localMonGroup= localMachine.Children.Find("Performance Monitor Users", "group"))
+                    {
+                        if (localMonGroup != null)
+                        {
+                            localMonGroup.Invoke("Add", new object[] { newGroup.Path.ToString() });
+                            localMonGroup.CommitChanges();
+                        }
+                    }
                 }
 
                 groupCreated = true;
@@ -459,8 +467,10 @@ namespace ConfigRemoteMgmt
 
         public static void RefreshService(string serviceName)
         {
-            ServiceController service = new ServiceController(serviceName);
-            service.Refresh();
+            using (ServiceController service = new ServiceController(serviceName))
+            {
+                service.Refresh();
+            }
         }
         public static void SetServiceStartType(string serviceName, string serviceStartType)
         {

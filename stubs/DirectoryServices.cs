@@ -9,7 +9,7 @@ using Microsoft.Win32;
 
 namespace System.DirectoryServices
 {
-    public class DirectoryEntry
+    public class DirectoryEntry : IDisposable
     {
         internal const string GroupsKey = @"SAM\Groups";
         private bool isNew;
@@ -73,6 +73,8 @@ namespace System.DirectoryServices
         }
 
         public void Close() { }
+
+        public void Dispose() { }
     }
 
     public class DirectoryEntries

@@ -1,7 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.AccessControl;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace ConfigRemoteMgmt.Tests
@@ -36,18 +38,29 @@ namespace ConfigRemoteMgmt.Tests
             }
         }
 
-        [Fact]
-        public void ConfigRASetsPoliciesAndDComPermissions()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ConfigRASetsPoliciesAndDComPermissions(bool serverHasNoLaunchPermission)
         {
             using (var machine = new StandInMachine())
             {
                 const string appId = @"HKCR\AppID\{F8FD03A6-DDD9-4C1B-84EE-58159476A0D7}";
                 Func<string, RawAcl> acl = name => new RawSecurityDescriptor(Convert.FromBase64String(machine.Value(appId, name).Value), 0).DiscretionaryAcl;
                 int launchAces = acl("LaunchPermission").Count, accessAces = acl("AccessPermission").Count;
+                bool vista = Environment.OSVersion.Version.Major > 5;
+                if (serverHasNoLaunchPermission && vista)
+                {
+                    // COM then applies the machine-wide default, which the new entry is added to.
+                    launchAces = new RawSecurityDescriptor(Convert.FromBase64String(machine.Value(@"HKLM\SOFTWARE\Microsoft\Ole", "DefaultLaunchPermission").Value), 0).DiscretionaryAcl.Count;
+                    var launch = machine.Value(appId, "LaunchPermission");
+                    var values = launch.Document;
+                    launch.Remove();
+                    values.Save(machine.ValuesFile(appId));
+                }
 
                 Assert.Equal(0, machine.Run("/configra"));
 
-                bool vista = Environment.OSVersion.Version.Major > 5;
                 string policies = @"HKLM\SYSTEM\CurrentControlSet\Control\" + (vista ? "Remote Assistance" : "Terminal Server");
                 Assert.Equal("1", machine.Value(policies, "fAllowToGetHelp").Value);
                 Assert.Contains("firewall service is Not Running", machine.Output);
@@ -67,13 +80,29 @@ namespace ConfigRemoteMgmt.Tests
         }
 
         [Fact]
-        public void ConfigRAFailsWithoutFirewallService()
+        public void ConfigRAFailsWithoutFirewallServiceOrRightsOnPolicies()
         {
             using (var machine = new StandInMachine())
             {
                 Directory.Delete(Path.GetDirectoryName(machine.ValuesFile(@"HKLM\SYSTEM\CurrentControlSet\Services\MpsSvc")), true);
 
                 Assert.Equal(1, machine.Run("/configra"));
+            }
+            using (var machine = new StandInMachine())
+            {
+                // The policy keys cannot be created under this key; root is kept out by the
+                // immutable attribute.
+                string key = "'" + Path.GetDirectoryName(machine.ValuesFile(@"HKLM\SYSTEM\CurrentControlSet")) + "'";
+                Process.Start("sh", "-c \"chmod a-w " + key + "; chattr +i " + key + " 2>/dev/null\"").WaitForExit();
+                try
+                {
+                    Assert.Equal(1, machine.Run("/configra"));
+                    Assert.Contains("firewall service is Not Running", machine.Output);
+                }
+                finally
+                {
+                    Process.Start("sh", "-c \"chattr -i " + key + " 2>/dev/null; chmod u+w " + key + "\"").WaitForExit();
+                }
             }
         }
 
@@ -101,6 +130,24 @@ namespace ConfigRemoteMgmt.Tests
                 Assert.Equal(new[] { "WinNT://EXAMPLE/alice" }, machine.Members(UsersGroup));
                 Assert.Null(machine.Value(@"HKLM\SAM\Groups\" + ActionsGroup, "Members"));
                 Assert.Contains(machine.Members("Performance Monitor Users"), m => m.EndsWith("/" + UsersGroup));
+            }
+        }
+
+        [Fact]
+        public void ConfigWinRMUserReturnsWhenWinRMWritesMoreThanAPipeHolds()
+        {
+            using (var machine = new StandInMachine())
+            {
+                // winrm echoes the new RootSDDL, here over 64 KB long.
+                string file = machine.ValuesFile(WinRMKey);
+                Directory.CreateDirectory(Path.GetDirectoryName(file));
+                string aces = string.Concat(Enumerable.Range(2000, 1200).Select(n => "(A;;GXGR;;;S-1-5-21-3623811015-3361044348-30300820-" + n + ")"));
+                File.WriteAllText(file, "<values>\n<value name=\"rootSDDL\"\ntype=\"string\">O:NSG:BAD:P(A;;GA;;;BA)" + aces + "</value>\n</values>\n");
+
+                var run = Task.Run(() => machine.Run("/configwinrmuser", @"EXAMPLE\alice"));
+                Assert.True(run.Wait(TimeSpan.FromMinutes(1)), "The program did not return.");
+                Assert.Equal(0, run.Result);
+                Assert.Contains(AliceSid, RootSddl(machine));
             }
         }
 
