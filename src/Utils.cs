@@ -194,16 +194,16 @@ namespace ConfigRemoteMgmt
             }
             DirectoryEntry localMachine = new DirectoryEntry("WinNT://" + System.Environment.MachineName + ",Computer");
 
-            PrincipalContext principalContext_1 = new PrincipalContext(ContextType.Domain, domainName);
+            PrincipalContext domainContext = new PrincipalContext(ContextType.Domain, domainName);
             GroupPrincipal theGroup = GroupPrincipal.FindByIdentity(new PrincipalContext(ContextType.Machine, System.Environment.MachineName), IdentityType.Name, groupToAddToName);
             if (theGroup != null)
             {
                 GroupPrincipal groupToAdd = null;
                 // Looks the name up as a user first, and as a group only if no user matches.
-                UserPrincipal userToAdd = UserPrincipal.FindByIdentity(principalContext_1, IdentityType.Name, user_name);
+                UserPrincipal userToAdd = UserPrincipal.FindByIdentity(domainContext, IdentityType.Name, user_name);
                 if (userToAdd == null)
                 {
-                    groupToAdd = GroupPrincipal.FindByIdentity(principalContext_1, IdentityType.Name, user_name);
+                    groupToAdd = GroupPrincipal.FindByIdentity(domainContext, IdentityType.Name, user_name);
                 }
 
                 try
@@ -474,19 +474,19 @@ namespace ConfigRemoteMgmt
         }
         public static void SetServiceStartType(string serviceName, string serviceStartType)
         {
-            var subject_name = new ManagementPath();
-            subject_name.Server = System.Environment.MachineName;
-            subject_name.NamespacePath = @"root\CIMV2";
+            var servicePath = new ManagementPath();
+            servicePath.Server = System.Environment.MachineName;
+            servicePath.NamespacePath = @"root\CIMV2";
             // The service name is inserted into the WMI path unescaped, so a name containing a
             // quote breaks the path.
-            subject_name.RelativePath = "Win32_Service.Name='" + serviceName + "'";
-            using (ManagementObject service = new ManagementObject(subject_name))
+            servicePath.RelativePath = "Win32_Service.Name='" + serviceName + "'";
+            using (ManagementObject service = new ManagementObject(servicePath))
             {
-                ManagementBaseObject MBO;
-                MBO = service.GetMethodParameters("ChangeStartMode");
-                MBO["StartMode"] = serviceStartType;
+                ManagementBaseObject inParameters;
+                inParameters = service.GetMethodParameters("ChangeStartMode");
+                inParameters["StartMode"] = serviceStartType;
                 // The WMI return value is ignored, so a rejected start mode goes unnoticed.
-                service.InvokeMethod("ChangeStartMode", MBO, null);
+                service.InvokeMethod("ChangeStartMode", inParameters, null);
             }
 
         }
