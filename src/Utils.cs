@@ -146,7 +146,7 @@ namespace ConfigRemoteMgmt
                 }
             }
 
-            return raw_security_descriptor.GetSddlForm(AccessControlSections.All); ;
+            return raw_security_descriptor.GetSddlForm(AccessControlSections.All);
         }
 
         /// <summary>
@@ -304,11 +304,9 @@ namespace ConfigRemoteMgmt
             StringBuilder domain = new StringBuilder();
             int cchDomain, cchSID;
             IntPtr pSID = IntPtr.Zero;
-            IntPtr pDomain = IntPtr.Zero;
             string strSID = "";
 
             cchSID = 0;
-            domain = new System.Text.StringBuilder();
             cchDomain = 0;
             SID_NAME_USE SIDUse;
             // The first call fails by design and only fills in the required SID and domain buffer
@@ -387,7 +385,7 @@ namespace ConfigRemoteMgmt
                     {
                         if (localMonGroup != null)
                         {
-                            localMonGroup.Invoke("Add", new object[] { newGroup.Path.ToString() });
+                            localMonGroup.Invoke("Add", new object[] { newGroup.Path });
                             localMonGroup.CommitChanges();
                         }
                     }
